@@ -49,6 +49,10 @@ namespace SendFileImage
                         string[] words = line.Split('"');
                         cam_id = words[words.Length - 2];
                     }
+                    if (line.Contains("server url")) {
+                        string[] words = line.Split('"');
+                        URL = words[words.Length - 2];
+                    }
                 }
             }
             catch (Exception e)
